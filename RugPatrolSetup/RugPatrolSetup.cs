@@ -95,8 +95,7 @@ sealed class RugPatrolSetup
         using (var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "Choose the Rug Patrol installation folder", ShowNewFolderButton = true })
         {
             if (Directory.Exists(folder.Text)) dialog.SelectedPath = folder.Text;
-            var owner = new System.Windows.Interop.WindowInteropHelper(window).Handle;
-            if (dialog.ShowDialog(new FolderDialogOwner(owner)) == System.Windows.Forms.DialogResult.OK) folder.Text = dialog.SelectedPath;
+            if (dialog.ShowDialog(new FolderDialogOwner(new WindowInteropHelper(window).Handle)) == System.Windows.Forms.DialogResult.OK) folder.Text = dialog.SelectedPath;
         }
     }
 
