@@ -69,7 +69,7 @@ sealed class RugPatrolSetup
     /// <summary>
     /// Attribute 20 is tried first and 19 only when the first call returns a nonzero result.
     /// </summary>
-    static void ApplyDarkTitleBar(IntPtr handle) { int enabled = 1; if (DwmSetWindowAttribute(handle, 20, ref enabled, 4) != 0) DwmSetWindowAttribute(handle, 19, ref enabled, 4); }
+    static void ApplyDarkTitleBar(IntPtr handle) { int enabled = 1; if (DwmSetWindowAttribute(handle, 20, ref enabled, sizeof(int)) != 0) DwmSetWindowAttribute(handle, 19, ref enabled, sizeof(int)); }
 
     void ShowPage(int selected)
     {
