@@ -16,8 +16,9 @@ static class RugPatrolPayload
         try
         {
             string directory = Regex.Match(Environment.CommandLine, "(?:^|\\s)/D=(.+)$", RegexOptions.IgnoreCase).Groups[1].Value.Trim('"');
+            app = Path.Combine(directory, "Rug Patrol.exe");
             Directory.CreateDirectory(directory);
-            File.Copy(Assembly.GetExecutingAssembly().Location, app = Path.Combine(directory, "Rug Patrol.exe"), true);
+            File.Copy(Assembly.GetExecutingAssembly().Location, app, true);
             using (var uninstall = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RugPatrol")) uninstall.SetValue("InstallLocation", directory);
         }
         catch { return 1; }
